@@ -160,7 +160,7 @@ namespace RCONPlugin
             if (size < BasePacketSize)
                 return false;
 
-            if (size < data.Length)
+            if (size + 4 > data.Length)
                 return false;
 
             return TryParse(data.Skip(4).ToArray(), out packet);
