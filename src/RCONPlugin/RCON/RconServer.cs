@@ -117,6 +117,8 @@ namespace RCONPlugin
 
         private void HandleNextClient(IAsyncResult result)
         {
+            if (!listening) return;
+
             var client = (result.AsyncState as TcpListener).EndAcceptTcpClient(result);
             var clientStream = client.GetStream();
             Stream ReadStream = clientStream;
@@ -192,6 +194,7 @@ namespace RCONPlugin
             if (packet.Type != SourceRconPacket.PacketType.Auth && packet.Type != SourceRconPacket.PacketType.Upgrade_Connection && !session.Authenticated)
             {
                 session.End();
+                return;
             }
 
             switch (packet.Type)
