@@ -89,7 +89,15 @@ namespace RCONPlugin
 
             while (listening)
             {
-                var result = await listener.ReceiveAsync();
+                UdpReceiveResult result;
+                try
+                {
+                    result = await listener.ReceiveAsync();
+                }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.OperationAborted)
+                {
+                    return;
+                }
 
                 var packet = new LogPacket(result.Buffer);
 
@@ -99,7 +107,7 @@ namespace RCONPlugin
 
         protected virtual void Dispose(bool disposing)
         {
-            if (!disposed) return;
+            if (disposed) return;
             if (disposing)
             {
                 listener.Close();
