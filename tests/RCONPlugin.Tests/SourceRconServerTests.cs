@@ -38,7 +38,12 @@ namespace RCONPlugin.Tests
 
             Login(stream);
             var command = new SourceRconPacket("status");
-            Send(stream, command);
+            var bytes = command.GetBytes();
+            stream.Write(bytes, 0, 2);
+            Thread.Sleep(100);
+            stream.Write(bytes, 2, 4);
+            Thread.Sleep(100);
+            stream.Write(bytes, 6, bytes.Length - 6);
             var answer = Receive(stream);
 
             Assert.Equal(command.ID, answer.ID);
@@ -85,10 +90,10 @@ namespace RCONPlugin.Tests
         {
             var server = StartServer();
             var stranger = Connect(server);
-            Send(stranger, new SourceRconPacket(PacketType.Auth, "wrong"));
-            Assert.Equal(-1, Receive(stranger).ID);
             var member = Connect(server);
             Login(member);
+            Send(stranger, new SourceRconPacket(PacketType.Auth, "wrong"));
+            Assert.Equal(-1, Receive(stranger).ID);
 
             server.Broadcast(new SourceRconPacket(PacketType.Response_Value, "news"));
 
@@ -114,12 +119,11 @@ namespace RCONPlugin.Tests
                 e.Session.ReplyToPacket(e.Packet, "done");
             };
             var raw = Connect(server);
-            var records = new RecordStream(raw);
 
             Send(raw, new SourceRconPacket(PacketType.Upgrade_Connection, ""));
-            var tls = new SslStream(records, false, (_, _, _, _) => true);
+            Assert.Equal(PacketType.Upgrade_Accepted, Receive(raw).Type);
+            var tls = new SslStream(raw, false, (_, _, _, _) => true);
             tls.AuthenticateAsClient("localhost");
-            Assert.Equal(PacketType.Upgrade_Accepted, records.ReadPlainPacket().Type);
 
             Login(tls);
             Send(tls, new SourceRconPacket("status"));
@@ -247,71 +251,6 @@ namespace RCONPlugin.Tests
         private class TokenAuthProvider : IRconAuthProvider
         {
             public bool Validate(string password, IPEndPoint remote) => password == "token";
-        }
-
-        /// <summary>
-        /// Hands the SslStream above it whole TLS records only, and keeps aside the plain RCON packet the server writes
-        /// on the raw socket after the handshake, which may come after the server's first TLS 1.3 records.
-        /// </summary>
-        private class RecordStream : Stream
-        {
-            private readonly Stream inner;
-            private readonly Queue<byte> tlsBytes = new Queue<byte>();
-            private byte[] plain;
-
-            public RecordStream(Stream inner)
-            {
-                this.inner = inner;
-            }
-
-            public override bool CanRead => true;
-            public override bool CanSeek => false;
-            public override bool CanWrite => true;
-            public override long Length => throw new NotSupportedException();
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-
-            public SourceRconPacket ReadPlainPacket()
-            {
-                while (plain == null)
-                    ReadUnit();
-                Assert.True(SourceRconPacket.TryParseComplete(plain, out var packet));
-                return packet;
-            }
-
-            public override int Read(byte[] buffer, int offset, int count)
-            {
-                while (tlsBytes.Count == 0)
-                    ReadUnit();
-                var read = 0;
-                while (read < count && tlsBytes.Count > 0)
-                    buffer[offset + read++] = tlsBytes.Dequeue();
-                return read;
-            }
-
-            private void ReadUnit()
-            {
-                var header = new byte[5];
-                inner.ReadExactly(header, 0, 4);
-                if (header[0] < 20 || header[0] > 23)
-                {
-                    plain = new byte[4 + BitConverter.ToInt32(header, 0)];
-                    Array.Copy(header, plain, 4);
-                    inner.ReadExactly(plain, 4, plain.Length - 4);
-                    return;
-                }
-                inner.ReadExactly(header, 4, 1);
-                var record = new byte[header[3] << 8 | header[4]];
-                inner.ReadExactly(record);
-                foreach (var b in header)
-                    tlsBytes.Enqueue(b);
-                foreach (var b in record)
-                    tlsBytes.Enqueue(b);
-            }
-
-            public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
-            public override void Flush() => inner.Flush();
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
         }
 
         #endregion Test Types

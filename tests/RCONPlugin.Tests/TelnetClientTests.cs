@@ -11,7 +11,7 @@ namespace RCONPlugin.Tests
     public class TelnetClientTests
     {
         [Fact]
-        public async Task LogsInReadsLinesSendsCommandsAndDisconnectsButNotWithoutPassword()
+        public async Task LogsInReadsLinesSendsCommandsReconnectsAndDisconnectsButNotWithoutPassword()
         {
             var console = new TcpListener(IPAddress.Loopback, 0);
             console.Start();
@@ -44,6 +44,10 @@ namespace RCONPlugin.Tests
                 await client.SendMessage("say hi");
                 Assert.Equal("say hi", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(5)));
 
+                game.Close();
+                using var again = await console.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(15));
+                Assert.Equal("pw", await new StreamReader(again.GetStream()).ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30)));
+                disconnected = false;
                 client.Disconnect();
                 Assert.True(disconnected);
             }

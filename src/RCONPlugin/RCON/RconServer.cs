@@ -100,7 +100,7 @@ namespace RCONPlugin
         {
             if (!listening) return;
 
-            tcp.BeginAcceptTcpClient(HandleNextClient, tcp);
+            tcp.BeginAcceptTcpClient(result => ThreadPool.QueueUserWorkItem(_ => HandleNextClient(result)), tcp);
         }
 
         /// <summary>
@@ -140,7 +140,7 @@ namespace RCONPlugin
                     var sizeBuffer = new byte[4];
                     try
                     {
-                        ReadStream.Read(sizeBuffer, 0, 4);
+                        ReadStream.ReadExactly(sizeBuffer, 0, 4);
                     }
                     catch
                     {
@@ -154,7 +154,7 @@ namespace RCONPlugin
                     }
 
                     var packetBuffer = new byte[size];
-                    ReadStream.Read(packetBuffer, 0, size);
+                    ReadStream.ReadExactly(packetBuffer, 0, size);
 
                     if (packetBuffer.Length == 0) return;
 
@@ -223,8 +223,8 @@ namespace RCONPlugin
         {
             var cryptoStream = new SslStream(OriginalStream, true);
             var certificate = new X509Certificate(RCONSCertificatePath, RCONSCertificatePassword);
-            cryptoStream.AuthenticateAsServer(certificate);
             session.Upgrade(cryptoStream);
+            cryptoStream.AuthenticateAsServer(certificate);
 
             return cryptoStream;
         }

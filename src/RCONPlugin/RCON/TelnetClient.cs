@@ -182,7 +182,7 @@ namespace RCONPlugin
                             }
                             hasData = false;
                             var t = await sr.ReadLineAsync(); //Read from the stream
-                            if (t is null) continue;
+                            if (t is null) throw new System.IO.EndOfStreamException();
                             
                             RConDataReceived.InvokeSafe(this, new TelnetRconPacket(t));
 
