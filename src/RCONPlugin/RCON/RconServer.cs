@@ -372,11 +372,11 @@ namespace RCONPlugin
                 ClientID = LastClientID++;
                 ConnectTime = DateTime.UtcNow;
 
-                new Thread(new ThreadStart(() =>
+                new Thread(() =>
                 {
                     Thread.Sleep(MaxClientAuthTime);
                     if (!Authenticated) End();
-                })).Start();
+                }).Start();
             }
 
             #endregion Constructors
