@@ -181,10 +181,10 @@ namespace RCONPlugin
                                 await Task.Delay(10);
                             }
                             hasData = false;
-                            var t = await sr.ReadLineAsync(); //Read from the stream
-                            if (t is null) throw new System.IO.EndOfStreamException();
+                            var line = await sr.ReadLineAsync(); //Read from the stream
+                            if (line is null) throw new System.IO.EndOfStreamException();
                             
-                            RConDataReceived.InvokeSafe(this, new TelnetRconPacket(t));
+                            RConDataReceived.InvokeSafe(this, new TelnetRconPacket(line));
 
                             hasData = true;
                         }
@@ -292,10 +292,10 @@ namespace RCONPlugin
                 }
 
                 log.Debug($"Telnet sending login request...");
-                var p = string.Format(LoginFormat, Password);
-                if (!string.IsNullOrEmpty(p) && p != " ")
+                var login = string.Format(LoginFormat, Password);
+                if (!string.IsNullOrEmpty(login) && login != " ")
                 {
-                    await SendMessage(p); //Login
+                    await SendMessage(login); //Login
                 }
                 return true;
             }
